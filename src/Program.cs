@@ -118,7 +118,13 @@ namespace PublisherRecovery {
   /// readers see either the old value or the new one, never a half-written file; a temp file left
   /// behind is deleted.
   /// </summary>
-  internal static void Save(string path){ if(!File.Exists(path)||Path.GetFileName(path).Equals("soffice.com",StringComparison.OrdinalIgnoreCase)==false&&Path.GetFileName(path).Equals("soffice.exe",StringComparison.OrdinalIgnoreCase)==false)throw new IOException("Select LibreOffice's soffice.com or soffice.exe program.");Directory.CreateDirectory(Path.GetDirectoryName(Store)!);var temp=Store+"."+Guid.NewGuid().ToString("N")+".tmp";try{File.WriteAllText(temp,Path.GetFullPath(path));File.Move(temp,Store,true);}finally{if(File.Exists(temp))File.Delete(temp);}}
+  internal static void Save(string path){ if(!File.Exists(path)||Path.GetFileName(path).Equals("soffice.com",StringComparison.OrdinalIgnoreCase)==false&&Path.GetFileName(path).Equals("soffice.exe",StringComparison.OrdinalIgnoreCase)==false)throw new IOException("Select LibreOffice's soffice.com or soffice.exe program.");Write(Store,Path.GetFullPath(path));}
+  /// <summary>
+  /// Writes the text to a temp file and moves it over the store, as Save needs; the other stores in
+  /// the app's data folder (Folder) are written the same way.
+  /// </summary>
+  internal static void Write(string store,string text){Directory.CreateDirectory(Path.GetDirectoryName(store)!);var temp=store+"."+Guid.NewGuid().ToString("N")+".tmp";try{File.WriteAllText(temp,text);File.Move(temp,store,true);}finally{if(File.Exists(temp))File.Delete(temp);}}
+  internal static readonly string Folder=Path.GetDirectoryName(Store)!;
  }
  sealed class SettingsDialog:Form{
   internal string SelectedPath{get;private set;}
