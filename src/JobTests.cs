@@ -13,6 +13,12 @@ static class QueueTests{
   try{FolderQueue.Validate([queue[0],""]);throw new Exception("Empty input folder accepted");}catch(ArgumentException){}
   passed("Folder queue survives restart and refuses an empty input folder");}
 }
+static class SettingsTests{
+ internal static void Run(string root,Action<string> passed){string other=Path.Combine(root,"soffice.bin"),office=Path.Combine(root,"soffice.com");File.WriteAllText(other,"");File.WriteAllText(office,"");var found=File.Exists(RecoverySettings.Store)?File.ReadAllText(RecoverySettings.Store):null;
+  try{try{RecoverySettings.Save(other);throw new Exception("Another program saved as LibreOffice");}catch(IOException){}RecoverySettings.Save(office);Assert(RecoverySettings.Load()==office,"LibreOffice setting not saved");}
+  finally{if(found==null)File.Delete(RecoverySettings.Store);else RecoverySettings.Write(RecoverySettings.Store,found);}
+  passed("Settings save only soffice.com or soffice.exe");}
+}
 static class ConversionTests{
  internal static void Run(string root,Action<string> passed,Action<string> note){var exe=Recovery.FindLibreOffice();if(exe==null){note("Actual LibreOffice conversion not tested: LibreOffice is not installed.");return;}
   var folder=Path.Combine(root,"LibreOffice");Directory.CreateDirectory(folder);File.Copy(Path.Combine(AppContext.BaseDirectory,"TestData","reg-txt1.pub"),Path.Combine(folder,"reg-txt1.pub"));var log=new List<string>();

@@ -83,7 +83,7 @@ namespace PublisherRecovery {
     // which gives two in total.
     if (validations!=2) throw new Exception("License validation caching failed"); lines.Add("PASS License authorization validates at startup and every ten minutes, avoiding per-file request storms");
     Action<string> passed=l=>lines.Add("PASS "+l);FinishTests.Run(root,passed); lines.Add("PASS recursive structure, output exclusion, original preservation, invalid PDF rejection, failure isolation and resume");
-    QueueTests.Run(root,passed);ConversionTests.Run(root,passed,lines.Add);LicensingTests.Run(root,passed);UpdateTests.Run(root,passed);DialogTests.Run(root,passed);
+    QueueTests.Run(root,passed);SettingsTests.Run(root,passed);ConversionTests.Run(root,passed,lines.Add);LicensingTests.Run(root,passed);UpdateTests.Run(root,passed);DialogTests.Run(root,passed);
     var source2=Path.Combine(root,"Office");var first=Path.Combine(source2,"Alice");var second=Path.Combine(source2,"Bob");
     Directory.CreateDirectory(Path.Combine(first,"Archive"));Directory.CreateDirectory(second);
     File.WriteAllText(Path.Combine(first,"Archive","old.pub"),"alice");File.WriteAllText(Path.Combine(second,"old.pub"),"bob");
