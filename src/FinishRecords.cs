@@ -19,10 +19,10 @@ static class FinishRecords{
  /// Refuses the whole set before anything is touched: a missing or changed original or PDF, two records
  /// with one final name, or another file already at a final name.
  /// </summary>
- internal static void Preflight(IEnumerable<FinishRecord> records){foreach(var r in records){
+ internal static void Preflight(IEnumerable<FinishRecord> records){foreach(var r in records){var target=Target(r);
    if(!File.Exists(r.Source)||!Hash(r.Source).Equals(r.SourceHash,StringComparison.OrdinalIgnoreCase))throw new IOException($"The original changed or is missing since it was converted: {r.Source}");
    if(!File.Exists(r.Pdf)||!Hash(r.Pdf).Equals(r.PdfHash,StringComparison.OrdinalIgnoreCase))throw new IOException($"The PDF changed or is missing since it was converted: {r.Pdf}");
-   if(File.Exists(Target(r))&&!Same(Target(r),r.Pdf))throw new IOException($"A file already exists at {Target(r)}");}
+   if(File.Exists(target)&&!Same(target,r.Pdf))throw new IOException($"A file already exists at {target}");}
   var duplicate=records.GroupBy(Target,StringComparer.OrdinalIgnoreCase).FirstOrDefault(g=>g.Count()>1);if(duplicate!=null)throw new IOException($"Two selected files would both become {duplicate.Key}");}
  /// <summary>
  /// Moves each PDF beside its original (deleting the original only when asked), then removes the folders

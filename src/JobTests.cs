@@ -48,12 +48,12 @@ static class UpdateTests{
   using(LicensingTests.Serve(200,"not the release")){try{Task.Run(()=>Updates.Download(new(){DownloadUrl=Updates.Server("https://mironix.com/update.exe"),Sha256=new string('0',64)},download)).GetAwaiter().GetResult();throw new Exception("Download with another SHA-256 accepted");}catch(IOException){}}
   Assert(!File.Exists(download),"Refused download kept");passed("Updates compare versions and refuse a download whose SHA-256 differs");
   // Two smoke installs run side by side, the second with a "fail-health" file, so it must roll back.
-  var program=Environment.ProcessPath;var original=File.ReadAllBytes(program);
+  var program=Environment.ProcessPath;var original=File.ReadAllBytes(program);byte[] updated=[..original,..Encoding.ASCII.GetBytes("update")];
   string Smoke(string name,bool failHealth){var folder=Path.Combine(root,name);Directory.CreateDirectory(folder);foreach(var file in Directory.GetFiles(Path.GetDirectoryName(program)!))File.Copy(file,Path.Combine(folder,Path.GetFileName(file)));if(failHealth)File.WriteAllText(Path.Combine(folder,"fail-health"),"");
-   var update=Path.Combine(root,name+"-download","PublisherRecovery.exe");Directory.CreateDirectory(Path.GetDirectoryName(update)!);File.WriteAllBytes(update,[..original,..Encoding.ASCII.GetBytes("update")]);File.WriteAllText(update+".json",$"{{\"sha256\":\"{FinishRecords.Hash(update)}\"}}");
+   var update=Path.Combine(root,name+"-download","PublisherRecovery.exe");Directory.CreateDirectory(Path.GetDirectoryName(update)!);File.WriteAllBytes(update,updated);File.WriteAllText(update+".json",$"{{\"sha256\":\"{FinishRecords.Hash(update)}\"}}");
    using(var step=Process.Start(new ProcessStartInfo(Path.Combine(folder,Path.GetFileName(program)),$"--smoke-update \"{update}\" \"{update}.json\""){UseShellExecute=false})!)step.WaitForExit();return folder;}
   string healthy=Smoke("smoke-healthy",false),failed=Smoke("smoke-failed",true);bool Installed(string folder,byte[] expected)=>File.ReadAllBytes(Path.Combine(folder,Path.GetFileName(program))).SequenceEqual(expected)&&!File.Exists(Path.Combine(folder,Path.GetFileName(program)+".previous"));
-  var until=DateTime.UtcNow.AddSeconds(120);while(!(Installed(healthy,[..original,..Encoding.ASCII.GetBytes("update")])&&Installed(failed,original)&&File.Exists(Path.Combine(failed,"rollback-reopened")))){Assert(DateTime.UtcNow<until,"Smoke update did not install, or did not roll back when unhealthy");Thread.Sleep(500);}
+  var until=DateTime.UtcNow.AddSeconds(120);while(!(Installed(healthy,updated)&&Installed(failed,original)&&File.Exists(Path.Combine(failed,"rollback-reopened")))){Assert(DateTime.UtcNow<until,"Smoke update did not install, or did not roll back when unhealthy");Thread.Sleep(500);}
   passed("Update installs over the program when healthy and puts the previous one back and reopens it when not");}
 }
 static class DialogTests{
