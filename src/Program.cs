@@ -24,8 +24,8 @@ namespace PublisherRecovery {
     // cannot replace a real one.
     if (!UpdateInstaller.Owned(Environment.ProcessPath)||!(Path.GetFileName(Path.GetDirectoryName(Environment.ProcessPath))??"").StartsWith("smoke-")) throw new IOException("Smoke test requires an isolated update directory.");
     // Property names in the manifest file are matched without regard to case.
-    var m=System.Text.Json.JsonSerializer.Deserialize<UpdateManifest>(File.ReadAllText(args[2]),new System.Text.Json.JsonSerializerOptions{PropertyNameCaseInsensitive=true});
-    UpdateInstaller.Start(args[1],m).GetAwaiter().GetResult();return;
+    var manifest=System.Text.Json.JsonSerializer.Deserialize<UpdateManifest>(File.ReadAllText(args[2]),new System.Text.Json.JsonSerializerOptions{PropertyNameCaseInsensitive=true});
+    UpdateInstaller.Start(args[1],manifest).GetAwaiter().GetResult();return;
    }
    if (args.Contains("--self-test")) { RecoveryTests.Run().GetAwaiter().GetResult(); return; }
    if (args.Contains("--ui-test")) {
@@ -84,7 +84,7 @@ namespace PublisherRecovery {
     if (validations!=2) throw new Exception("License validation caching failed"); lines.Add("PASS License authorization validates at startup and every ten minutes, avoiding per-file request storms");
     Action<string> passed=l=>lines.Add("PASS "+l);FinishTests.Run(root,passed); lines.Add("PASS recursive structure, output exclusion, original preservation, invalid PDF rejection, failure isolation and resume");
     QueueTests.Run(root,passed);SettingsTests.Run(root,passed);ConversionTests.Run(root,passed,lines.Add);LicensingTests.Run(root,passed);UpdateTests.Run(root,passed);DialogTests.Run(root,passed);
-    var source2=Path.Combine(root,"Office");var first=Path.Combine(source2,"Alice");var second=Path.Combine(source2,"Bob");
+    var parent=Path.Combine(root,"Office");var first=Path.Combine(parent,"Alice");var second=Path.Combine(parent,"Bob");
     Directory.CreateDirectory(Path.Combine(first,"Archive"));Directory.CreateDirectory(second);
     File.WriteAllText(Path.Combine(first,"Archive","old.pub"),"alice");File.WriteAllText(Path.Combine(second,"old.pub"),"bob");
     // Each employee root has its own output folder, and the files in it must not be queued.
@@ -98,7 +98,7 @@ namespace PublisherRecovery {
     if (queued.Count!=2||!queued.Any(j=>j.Pdf==Path.Combine(first,"Converted to PDF","Archive","old.pdf"))||!queued.Any(j=>j.Pdf==Path.Combine(second,"Converted to PDF","old.pdf"))) throw new Exception("Employee output isolation failed");
     // A parent and its own child cannot both be roots. Validate must throw IOException; any other
     // exception escapes and fails the test.
-    try{FolderQueue.Validate(new[]{source2,first});throw new Exception("Overlapping roots accepted");}catch(IOException){}
+    try{FolderQueue.Validate(new[]{parent,first});throw new Exception("Overlapping roots accepted");}catch(IOException){}
     await Recovery.Run(queued,"unused",lines.Add,(_,_)=>{},default,(input,output,profile,token)=>{File.WriteAllText(Path.Combine(output,"old.pdf"),"%PDF-test");return Task.CompletedTask;},Path.Combine(root,"queue-receipts"));
     if (queued.Any(j=>!File.Exists(j.Pdf)||!File.Exists(j.Source))) throw new Exception("Employee conversion routing failed");
     lines.Add("PASS Employee queue isolates outputs, preserves nested structure, excludes old/new output folders, rejects overlapping roots and continues past unavailable folders");lines.Add("ALL RECOVERY TESTS PASSED");File.WriteAllLines(Path.Combine(AppContext.BaseDirectory,"test-results.txt"),lines);
