@@ -62,7 +62,7 @@ namespace PublisherRecovery {
     // removed while the original files stay unchanged.
     await Recovery.Run(jobs,"unused",lines.Add,(_,_)=>{},default,(input,output,profile,token)=>{File.WriteAllText(Path.Combine(output,Path.ChangeExtension(Path.GetFileName(input),".pdf")),input==source?"%PDF-test":"invalid");return Task.CompletedTask;},Path.Combine(root,"receipts"));
     if (!File.Exists(Path.Combine(Recovery.Output(root),"Employee1","good.pdf"))||File.ReadAllText(source)!="original"||File.Exists(Path.Combine(Recovery.Output(root),"Employee1","bad.pdf"))) throw new Exception("Original preservation or PDF validation failed");
-    var retry=new List<RecoveryJob>(1);retry.Add(jobs.Single(j=>j.Source==source));
+    List<RecoveryJob> retry=[jobs.Single(j=>j.Source==source)];
     // Running good.pub again with the same receipts should skip it; this converter throws if it is
     // called, so any new conversion fails the test.
     await Recovery.Run(retry,"unused",lines.Add,(_,_)=>{},default,(_,_,_,_)=>throw new Exception("Skip invoked converter"));
@@ -70,7 +70,7 @@ namespace PublisherRecovery {
     string receiptSource=Path.Combine(root,"receipt.pub"),receiptPdf=Path.Combine(Recovery.Output(root),"receipt.pdf");File.WriteAllText(receiptSource,"retained original");
     // A plain file stands where the receipt directory belongs, so saving the receipt must fail.
     var brokenStore=Path.Combine(root,"broken-store");File.WriteAllText(brokenStore,"not a directory");var receiptLog=new List<string>();
-    var receiptJobs=new List<RecoveryJob>(1);receiptJobs.Add(new RecoveryJob(receiptSource,receiptPdf));
+    List<RecoveryJob> receiptJobs=[new RecoveryJob(receiptSource,receiptPdf)];
     await Recovery.Run(receiptJobs,"unused",receiptLog.Add,(_,_)=>{},default,(input,output,profile,token)=>{File.WriteAllText(Path.Combine(output,"receipt.pdf"),"%PDF-test");return Task.CompletedTask;},brokenStore);
     // A receipt that cannot be saved must be logged as a failure and must leave both the original
     // and the PDF in place.
@@ -119,7 +119,7 @@ namespace PublisherRecovery {
   /// readers see either the old value or the new one, never a half-written file; a temp file left
   /// behind is deleted.
   /// </summary>
-  internal static void Save(string path){ if(!File.Exists(path)||Path.GetFileName(path).Equals("soffice.com",StringComparison.OrdinalIgnoreCase)==false&&Path.GetFileName(path).Equals("soffice.exe",StringComparison.OrdinalIgnoreCase)==false)throw new IOException("Select LibreOffice's soffice.com or soffice.exe program.");Write(Store,Path.GetFullPath(path));}
+  internal static void Save(string path){ if(!File.Exists(path)||!Path.GetFileName(path).Equals("soffice.com",StringComparison.OrdinalIgnoreCase)&&!Path.GetFileName(path).Equals("soffice.exe",StringComparison.OrdinalIgnoreCase))throw new IOException("Select LibreOffice's soffice.com or soffice.exe program.");Write(Store,Path.GetFullPath(path));}
   /// <summary>
   /// Writes the text to a temp file and moves it over the store, as Save needs; the other stores in
   /// the app's data folder (Folder) are written the same way.
