@@ -24,7 +24,7 @@ internal sealed class DeleteConfirmationDialog : Form
         FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
         var layout = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, Padding = new(20), ColumnCount = 1, RowCount = 4 };
         // One AutoSize row per control lets the dialog grow to fit the wrapped warning text.
-        for (int row = 0; row < 4; row++) layout.RowStyles.Add(new(SizeType.AutoSize));
+        for (int row = 0; row < layout.RowCount; row++) layout.RowStyles.Add(new(SizeType.AutoSize));
         // The count only fills the message; this dialog deletes nothing itself and only reports
         // the user's confirmation.
         var warning = new Label { AutoSize = true, MaximumSize = new(580, 0), Font = new(Font, FontStyle.Bold), Margin = new(0, 0, 0, 15), Text = $"Are you sure you want to permanently delete {count} original Publisher file(s)?\r\nThis cannot be undone. The files are NOT sent to the Recycle Bin.\r\nConfirm you checked every PDF page." };
